@@ -10,12 +10,21 @@ namespace TelraVo
     /// <summary>プラットフォーム情報を管理するクラス</summary>
     public class Platform
     {
-        internal static readonly string EnvIdVersion;
+        internal static readonly string EnvIdVersion = "0200";
         private static readonly Encoding DataEncoding;
 
         public static string GetEnvIdFromFileName(string fileName)
         {
             return ConnectedDeviceManager.GetInstance().GetEnvId(fileName);
+        }
+
+        /// <summary>環境IDのバージョン文字列を取得する</summary>
+        /// <param name="envId">環境ID文字列 例 "0210-GTX500-01"</param>
+        /// <returns>最初の'-'より前の文字列 例 "0210"</returns>
+        internal static string GetEnvIdVersion(string envId)
+        {
+            int index = envId.IndexOf('-');
+            return index < 0 ? envId : envId.Substring(0, index);
         }
 
         /// <summary>JALLELIXReaderの実行ファイル名を取得</summary>
