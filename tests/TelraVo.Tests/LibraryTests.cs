@@ -82,6 +82,7 @@ namespace TelraVo.Tests
             var sample = new Sample { Name = "chf", Count = 3, Enabled = true, Items = new[] { 1, 2 } };
             Assert.Equal("{\"Name\":\"chf\",\"Count\":3,\"Enabled\":true,\"Missing\":null,\"Items\":[1,2]}", Json.ToJsonObject(sample));
             Assert.Equal("{\"object\":\"7\"}", Json.ToJsonObject(7));
+            Assert.Equal("{\"Name\":\"C:\\\\a\\\"b\",\"Count\":0,\"Enabled\":false,\"Missing\":null,\"Items\":null}", Json.ToJsonObject(new Sample { Name = "C:\\a\"b" }));
         }
 
         /// <summary>別のスレッドからモニタに入れるかどうか</summary>

@@ -16,7 +16,7 @@ namespace TelraVo
          */
         public static string ToJsonObject<T>(T @object)
         {
-            return typeof(T).GetProperties().Any() ? ToJsonObjectCore(@object) : "{\"object\":\"" + @object + "\"}";
+            return typeof(T).GetProperties().Any() ? ToJsonObjectCore(@object) : "{\"object\":" + ToJsonString(@object) + "}";
         }
 
         /// <summary>JSONのObjectを返す</summary>
@@ -32,7 +32,7 @@ namespace TelraVo
 
             if (!properties.Any())
             {
-                return string.Format("\"{0}\"", @object);
+                return ToJsonString(@object);
             }
 
             StringBuilder jsonObject = new StringBuilder();
@@ -70,8 +70,7 @@ namespace TelraVo
             }
             else if (value is string || value.GetType() == typeof(object))
             {
-                const string quote = "\"";
-                return quote + value + quote;
+                return ToJsonString(value);
             }
             else if (value is bool)
             {
@@ -85,6 +84,32 @@ namespace TelraVo
             {   // オブジェクトはネストされたJSONのObjectを返す
                 return NonBuiltinTypeToJsonValue(value);
             }
+        }
+
+        /// <summary>エスケープしたJSONの文字列を返す</summary>
+        /// <param name="value">値</param>
+        /// <returns>'"' で囲み、'"' と '\' と制御文字をエスケープした文字列</returns>
+        private static string ToJsonString(object value)
+        {
+            StringBuilder jsonString = new StringBuilder("\"");
+
+            foreach (char c in Convert.ToString(value))
+            {
+                if (c == '"' || c == '\\')
+                {
+                    jsonString.Append('\\').Append(c);
+                }
+                else if (c < ' ')
+                {
+                    jsonString.AppendFormat("\\u{0:x4}", (int)c);
+                }
+                else
+                {
+                    jsonString.Append(c);
+                }
+            }
+
+            return jsonString.Append('"').ToString();
         }
 
         /// <summary>組込みの型かどうか調べる</summary>
