@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
@@ -83,6 +84,16 @@ namespace TelraVo.Tests
             Assert.Equal("{\"Name\":\"chf\",\"Count\":3,\"Enabled\":true,\"Missing\":null,\"Items\":[1,2]}", Json.ToJsonObject(sample));
             Assert.Equal("{\"object\":\"7\"}", Json.ToJsonObject(7));
             Assert.Equal("{\"Name\":\"C:\\\\a\\\"b\",\"Count\":0,\"Enabled\":false,\"Missing\":null,\"Items\":null}", Json.ToJsonObject(new Sample { Name = "C:\\a\"b" }));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal("{\"Mark\":\"a\",\"Rate\":1.5}", Json.ToJsonObject(new { Mark = 'a', Rate = 1.5 }));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         /// <summary>別のスレッドからモニタに入れるかどうか</summary>

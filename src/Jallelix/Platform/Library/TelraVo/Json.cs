@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -68,7 +69,7 @@ namespace TelraVo
             {
                 return "null";
             }
-            else if (value is string || value.GetType() == typeof(object))
+            else if (value is string || value is char || value.GetType() == typeof(object))
             {
                 return ToJsonString(value);
             }
@@ -78,7 +79,7 @@ namespace TelraVo
             }
             else if (IsBuiltinType(value))
             {
-                return value.ToString();
+                return Convert.ToString(value, CultureInfo.InvariantCulture);
             }
             else
             {   // オブジェクトはネストされたJSONのObjectを返す
