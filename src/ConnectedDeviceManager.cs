@@ -386,18 +386,18 @@ namespace TelraVo
                 {
                     if ((null != _deviceDatas) && (0 < _deviceDatas.Count))
                     {
-                        var dataTrue = new List<ConnectedDeviceData>();
+                        var matchedDatas = new List<ConnectedDeviceData>();
 
                         // PCIDの一致する要素を探す
                         foreach (ConnectedDeviceData data in _deviceDatas)
                         {
                             if (String.Equals(data.Pcid, pcid, StringComparison.InvariantCultureIgnoreCase))
                             {
-                                dataTrue.Add(data);
+                                matchedDatas.Add(data);
                             }
                         }
 
-                        result = dataTrue.Select(GetEnvIdFromConnectedDeviceData).FirstOrDefault();
+                        result = matchedDatas.Select(GetEnvIdFromConnectedDeviceData).FirstOrDefault();
                     }
                 }
             }
@@ -405,50 +405,49 @@ namespace TelraVo
         }
 
         /// <summary>接続済み機器のうち最新バージョンの環境IDを取得する</summary>
-        /// <param name="deviceNam">機種名。エミュレータが付けた連番は取り除かれる。</param>
+        /// <param name="deviceName">機種名。エミュレータが付けた連番は取り除かれる。</param>
         /// <returns>接続済みGTX機器の最新バージョンの環境ID。該当する機器がなければnull。</returns>
-        public virtual string GetLatestEnvId(out string deviceNam)
+        public virtual string GetLatestEnvId(out string deviceName)
         {
             string resultEnvid = null;
-            deviceNam = null;
+            deviceName = null;
 
             lock (_syncObject)
             {
-                IList<ConnectedDeviceData> arData = _deviceDatas;
+                IList<ConnectedDeviceData> deviceDatas = _deviceDatas;
 
-                if (arData == null || arData.Count <= 0)
+                if (deviceDatas == null || deviceDatas.Count <= 0)
                 {
                     // 環境ＩＤ化以降（※１）のGTX接続機器が接続されていなければ、nullを返す。
                     // （※１）通信プロトコルバージョン２．０以降、つまり環境ＩＤ化以降にあたる
                     return resultEnvid;
                 }
 
-                int indexTrue = 0;
-                var envidVersion1 = Platform.GetEnvIdVersion(arData[0].EnvId);
-                for (int i = 1; i < arData.Count; i++)
+                int latestIndex = 0;
+                var latestVersion = Platform.GetEnvIdVersion(deviceDatas[0].EnvId);
+                for (int i = 1; i < deviceDatas.Count; i++)
                 {
-                    var envidVersion = Platform.GetEnvIdVersion(arData[i].EnvId);
-                    if (string.CompareOrdinal(envidVersion1, envidVersion) < 0)
+                    var envidVersion = Platform.GetEnvIdVersion(deviceDatas[i].EnvId);
+                    if (string.CompareOrdinal(latestVersion, envidVersion) < 0)
                     {
-                        indexTrue = i;
-                        envidVersion1 = envidVersion;
+                        latestIndex = i;
+                        latestVersion = envidVersion;
                     }
                 }
 
-                if (string.CompareOrdinal(envidVersion1, Platform.EnvIdVersion) < 0)
+                if (string.CompareOrdinal(latestVersion, Platform.EnvIdVersion) < 0)
                 {
                     // 環境ＩＤ化以降（※１）のGTX接続機器が接続されていなければ、nullを返す。
                     // （※１）通信プロトコルバージョン２．０以降、つまり環境ＩＤ化以降にあたる
                     return resultEnvid;
                 }
 
-                resultEnvid = arData[indexTrue].EnvId;
+                resultEnvid = deviceDatas[latestIndex].EnvId;
 
-                string deviceName = arData[indexTrue].DeviceName;
-                deviceNam = deviceName;
+                deviceName = deviceDatas[latestIndex].DeviceName;
                 if (deviceName != null)
                 {	// エミュレータが発見した機械の機種名は"機種名 (n)"という形式
-                    deviceNam = Regex.Replace(deviceNam, " \\([1-9][0-9]*\\)$", "", RegexOptions.Singleline);
+                    deviceName = Regex.Replace(deviceName, " \\([1-9][0-9]*\\)$", "", RegexOptions.Singleline);
                 }
             }
 

@@ -27,8 +27,8 @@ namespace TelraVo
         string GetEnvIdFromPcId(string pcid);
 
         /// <summary>接続済み機器のうち最新バージョンの環境IDを取得する</summary>
-        /// <param name="deviceNam">機種名。エミュレータが付けた連番は取り除かれる。</param>
+        /// <param name="deviceName">機種名。エミュレータが付けた連番は取り除かれる。</param>
         /// <returns>接続済みGTX機器の最新バージョンの環境ID。該当する機器がなければnull。</returns>
-        string GetLatestEnvId(out string deviceNam);
+        string GetLatestEnvId(out string deviceName);
     }
 }
