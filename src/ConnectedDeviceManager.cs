@@ -43,7 +43,7 @@ namespace TelraVo
         private IList<string> _temporaryEnvIds;
 
         /// <summary>特殊な接続済みデバイスデータ</summary>
-        private ConnectedDeviceData _speciallyDeviceData;
+        private ConnectedDeviceData _specialDeviceData;
 
         /// <summary>コンストラクタ</summary>
         private ConnectedDeviceManager(bool temporary)
@@ -303,11 +303,11 @@ namespace TelraVo
         {
             if (string.IsNullOrEmpty(envid))
             {
-                _speciallyDeviceData = null;
+                _specialDeviceData = null;
             }
             else
             {
-                _speciallyDeviceData = new ConnectedDeviceData(SpecialDevicePcid, envid, SpecialDeviceName);
+                _specialDeviceData = new ConnectedDeviceData(SpecialDevicePcid, envid, SpecialDeviceName);
             }
         }
 
@@ -346,14 +346,14 @@ namespace TelraVo
             SetConnectedDeviceDatas(null);
 
             // 特別なデバイスデータがあれば書き換える
-            if (_speciallyDeviceData != null)
+            if (_specialDeviceData != null)
             {
                 var list = new List<string>();
 
                 try
                 {
                     list.Add(1.ToString());
-                    list.Add(string.Format("{0}\t{1}\t{2}", _speciallyDeviceData.Pcid, _speciallyDeviceData.EnvId, _speciallyDeviceData.DeviceName));
+                    list.Add(string.Format("{0}\t{1}\t{2}", _specialDeviceData.Pcid, _specialDeviceData.EnvId, _specialDeviceData.DeviceName));
                     EncodeConnectedDeviceData(list);
                 }
                 catch (Exception ex)
