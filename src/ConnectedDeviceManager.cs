@@ -92,8 +92,6 @@ namespace TelraVo
             appData = new DirectoryInfo(Path.Combine(appData.FullName, ChfFolder));
             if (createFolder && !appData.Exists)
             {
-                Exception exceptionCreateDirectory = null;
-                Exception exceptionDirectoryAttributeChange = null;
                 try
                 {
                     appData.Create();
@@ -101,9 +99,8 @@ namespace TelraVo
                 }
                 catch (Exception ex)
                 {
-                    exceptionCreateDirectory = ex;
-                    Logger.WriteLine(string.Format("GetChfFileInfo: Error - Exception Occurred at CreateDirectory\r\n{0}", exceptionCreateDirectory));
-                    throw new SystemFileException(102, "Failed(102): Create UIDF Folder.", exceptionCreateDirectory);
+                    Logger.WriteLine(string.Format("GetChfFileInfo: Error - Exception Occurred at CreateDirectory\r\n{0}", ex));
+                    throw new SystemFileException(102, "Failed(102): Create UIDF Folder.", ex);
                 }
 
                 try
@@ -115,8 +112,7 @@ namespace TelraVo
                 }
                 catch (Exception ex)
                 {
-                    exceptionDirectoryAttributeChange = ex;
-                    Logger.WriteLine(string.Format("GetChfFileInfo: Error - Exception Occurred at DirectoryAttributeChange\r\n{0}", exceptionDirectoryAttributeChange));
+                    Logger.WriteLine(string.Format("GetChfFileInfo: Error - Exception Occurred at DirectoryAttributeChange\r\n{0}", ex));
                 }
             }
             return new FileInfo(Path.Combine(appData.FullName, ChfFileName));
@@ -141,7 +137,7 @@ namespace TelraVo
                     // 読み取り専用属性がついていては削除できないので、属性をNormalに変更する。
                     chfFileInfo.Attributes = FileAttributes.Normal;
                     chfFileInfo.Delete();
-                    Logger.WriteLine(string.Format("ConnectedDeviceManager.DeleteChfFile: Success"));
+                    Logger.WriteLine("ConnectedDeviceManager.DeleteChfFile: Success");
                 }
                 catch (Exception ex)
                 {
